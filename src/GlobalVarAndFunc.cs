@@ -65,7 +65,8 @@ namespace WindowsFormsApp1
         public static int baudrate = 9600;                 //波特率
         /// <summary>
         /// Start address of each ModbusGroup, in the order the groups appear in settings.xml. Index
-        /// 0 is the version group, 1 the parameters, and so on up to 8 for the alarm groups. The
+        /// 0 is the version group, 1 the parameters, and so on up to 8 for the alarm parameters and
+        /// 9 for the alarm information. The
         /// settings file may hold at most 20 groups, or the fill loop in read_para_from_xml runs
         /// past the array.
         /// </summary>
@@ -444,15 +445,14 @@ namespace WindowsFormsApp1
                                                            variables.Attributes["Description"].Value, variables.Attributes["Type"].Value, variables.Attributes["VarAddress"].Value, variables.Attributes["VarType"].Value,
                                                            variables.Attributes["Gain"].Value, variables.Attributes["Offset"].Value,0," "});
             }
-            //报警信息--变量  reg_num[8]
+            //报警信息--变量  reg_num[9]
 
             ireg = 0;
             // The alarm info group is located as the sibling after the alarm parameter group. Its
-            // addresses are computed from reg_num[8], the same base as dt_AlarmPara, not from
-            // reg_num[9].
+            // addresses are computed from reg_num[9], its own group's Start.
             foreach (XmlNode variables in alarmparanode.NextSibling.SelectNodes("Variable")) //遍历变量
             {
-                variables.Attributes["VarAddress"].Value = (reg_num[8] + ireg).ToString();
+                variables.Attributes["VarAddress"].Value = (reg_num[9] + ireg).ToString();
                 variables.Attributes["Sort"].Value = ireg.ToString();
                 ireg++;
                 dt_AlarmInfo.Rows.Add(new object[] { variables.Attributes["Sort"].Value, variables.Attributes["Enable"].Value, variables.Attributes["Name"].Value,
