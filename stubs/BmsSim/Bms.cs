@@ -96,13 +96,18 @@ namespace BmsSim
                 }
                 else if (received.Count > 0 && (DateTime.Now - last).TotalMilliseconds >= 20)
                 {
-                    byte[] frame = received.ToArray();
-                    received.Clear();
-                    byte[] reply = bootloader ? Bootloader(frame) : Modbus(frame);
+                    bool boot = bootloader;
+                    byte[] reply = boot ? Bootloader(received.ToArray()) : Modbus(received.ToArray());
                     if (reply != null)
                     {
                         port.Write(reply, 0, reply.Length);
                     }
+                    // The bootloader keeps what it did not take as a frame for the rest to follow.
+                    if (reply != null || !boot)
+                    {
+                        received.Clear();
+                    }
+                    last = DateTime.Now;
                 }
                 else
                 {

@@ -10,8 +10,8 @@ namespace HslCommunication.Serial
     /// </summary>
     public class SerialBase : IDisposable
     {
-        protected readonly SerialPort sp = new SerialPort();
-        protected readonly object portLock = new object();
+        private readonly SerialPort sp = new SerialPort();
+        private readonly object portLock = new object();
 
         /// <summary>
         /// How long a request waits for its whole reply, in milliseconds.
