@@ -16,7 +16,7 @@ namespace HslCommunication.Serial
         /// <summary>
         /// How long a request waits for its whole reply, in milliseconds.
         /// </summary>
-        protected const int ReceiveTimeout = 1000;
+        private const int ReceiveTimeout = 1000;
 
         /// <summary>
         /// Sets the port up while it is closed.
