@@ -68,9 +68,10 @@ namespace WindowsFormsApp1
             str_textbox = "";
             label2.Text = "";
             IAP_FrameAllSend_Finished_flag = false;
+            FileStream fileStream = null;
             try
             {
-                var fileStream = new FileStream(filename, FileMode.Open);
+                fileStream = new FileStream(filename, FileMode.Open);
                 var binaryReader = new BinaryReader(fileStream);
                 binaryReader.BaseStream.Seek(0L, SeekOrigin.Begin);
                 Open_File_array_length = (int)fileStream.Length;
@@ -84,6 +85,7 @@ namespace WindowsFormsApp1
             }
             catch (global::System.Exception ex)
             {
+                fileStream?.Close();
                 global::System.Windows.Forms.MessageBox.Show(ex.Message);
                 return;
             }
@@ -157,12 +159,12 @@ namespace WindowsFormsApp1
                 {
                     Thread.Sleep(100);
                     timer1_count += 100;
-                    // Counting goes up in 100 ms steps from 0, so a 5000 ms timeout matches after
-                    // 50 passes. A successful handshake sets the timeout to 0, which the count has
-                    // already passed, so the equality test then never fires.
+                    // Counting goes up in 100 ms steps from 0 and starts again at the handshake and
+                    // at each frame sent, so a 5000 ms timeout matches after 50 passes with no
+                    // handshake, or with no reply to the frame last sent.
                     if (this.timer1_count == this.IAP_Handshake_Timeout)
                     {
-                        this.str_textbox = ">> Handshake Failed!\r\n";
+                        this.str_textbox = this.IAP_Handshake_flag ? this.str_textbox + ">> Upgrade Failed!\r\n" : ">> Handshake Failed!\r\n";
                         this.button2Enabled = true;
                         this.str_label2 = "Upgrade Failed";
                         this.serialPort1.Close();
@@ -180,6 +182,10 @@ namespace WindowsFormsApp1
                         });
                         GlobalVarAndFunc.modbus.Open();
                         GlobalVarAndFunc.update_firmware = false;
+                        // A transfer cut off here leaves no frame in flight for the next run.
+                        IAP_Handshake_code = "";
+                        current_page = 0;
+                        IAP_FrameRecent_Finished_flag = true;
                         break;
                     }
                     // Only one frame is in flight at a time. This flag goes false after each write
@@ -207,8 +213,10 @@ namespace WindowsFormsApp1
                             this.serialPort1.Write(this.checkXor, 0, 1);
                             this.IAP_FrameSend_Finished_flag = true;
                             this.IAP_FrameRecent_Finished_flag = false;
-                            // This is advanced only after a full page. On a checksum mismatch the
-                            // receive handler steps it back, so the same page is sent again.
+                            this.timer1_count = 0;
+                            // This is advanced after each frame, the final one too. On a checksum
+                            // mismatch the receive handler steps it back, so the same page is sent
+                            // again.
                             this.current_page += 1;
                         }
                         else
@@ -230,6 +238,8 @@ namespace WindowsFormsApp1
                             this.serialPort1.Write(this.checkXor, 0, 1);
                             this.IAP_FrameSend_Finished_flag = true;
                             this.IAP_FrameRecent_Finished_flag = false;
+                            this.timer1_count = 0;
+                            this.current_page += 1;
                         }
                     }
                 }
@@ -283,6 +293,12 @@ namespace WindowsFormsApp1
             if (serialPort1.IsOpen)
             {
                 int bytesToRead = serialPort1.BytesToRead;
+                // A reply not yet whole stays in the port and is read with the rest on a later
+                // event: six bytes for the handshake, four for a frame, five for the final frame.
+                if (bytesToRead < (!IAP_Handshake_flag ? 6 : current_page > pagesize ? 5 : 4))
+                {
+                    return;
+                }
                 byte[] array = new byte[bytesToRead];
                 serialPort1.Read(array, 0, bytesToRead);
                 string text;
@@ -290,7 +306,7 @@ namespace WindowsFormsApp1
                 {
                     text = Encoding.ASCII.GetString(array);
                     int num = text.IndexOf("D");
-                    if (num >= 0)
+                    if (num >= 0 && num + 6 <= text.Length)
                     {
                         // Six characters are taken starting at the first "D" in the received text.
                         string iAP_Handshake_code = text.Substring(num, 6);
@@ -303,13 +319,13 @@ namespace WindowsFormsApp1
                         str_textbox = ">> Handshake Successful,Ready To Send The Firmware!\r\n";
                         str_textbox += ">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>\r\n";
                         IAP_Handshake_flag = true;
-                        IAP_Handshake_Timeout = 0;
+                        timer1_count = 0;
                     }
                 }
                 if (IAP_FrameSend_Finished_flag)
                 {
                     // A frame reply is laid out as start 90, frame number, echoed XOR, then end
-                    // 170. It must have at least four bytes.
+                    // 170.
                     if (array[0] == 90 && array[3] == 170)
                     {
                         checkXor[1] = array[2];

@@ -108,6 +108,62 @@ namespace WindowsFormsApp1.Tests
         }
 
         [Fact]
+        public void RepliesInPiecesAndAFinalChecksumMismatchStillUpgrade()
+        {
+            byte[] firmware = new byte[5000];
+            new Random(8).NextBytes(firmware);
+            string file = Path.Combine(bms.Folder, "pieces.bin");
+            File.WriteAllBytes(file, firmware);
+            bms.Bms.ImagePath = Path.Combine(bms.Folder, "pieces-image.bin");
+            bms.Bms.SplitReplies = true;
+            bms.Bms.BadFinalChecksums = 1;
+            try
+            {
+                form.Upgrade(file);
+                Thread.Sleep(300);
+            }
+            finally
+            {
+                bms.Bms.SplitReplies = false;
+            }
+
+            Assert.Equal("Upgrade Successful", Shown("label2"));
+            Assert.Equal(0, bms.Bms.BadFinalChecksums);
+            // One step per frame: the final frame is sent again, not the page before it.
+            Assert.Equal(3, form.Field<int>("progressBar1Value"));
+            Assert.Equal(firmware, File.ReadAllBytes(bms.Bms.ImagePath));
+        }
+
+        [Fact]
+        public void NoReplyToAFrameEndsInUpgradeFailedAndTheNextUpgradeWorks()
+        {
+            byte[] firmware = new byte[3000];
+            new Random(9).NextBytes(firmware);
+            string file = Path.Combine(bms.Folder, "unanswered.bin");
+            File.WriteAllBytes(file, firmware);
+            bms.Bms.ImagePath = Path.Combine(bms.Folder, "unanswered-image.bin");
+            bms.Bms.IgnoreFrames = true;
+            try
+            {
+                form.Upgrade(file);
+            }
+            finally
+            {
+                bms.Bms.IgnoreFrames = false;
+            }
+            Assert.Equal("Upgrade Failed", Shown("label2"));
+            Assert.False(GlobalVarAndFunc.update_firmware);
+
+            // The device left waiting in its bootloader is reset.
+            bms.Bms.Stop();
+            bms.Bms.Start();
+            form.Upgrade(file);
+            Thread.Sleep(300);
+            Assert.Equal("Upgrade Successful", Shown("label2"));
+            Assert.Equal(firmware, File.ReadAllBytes(bms.Bms.ImagePath));
+        }
+
+        [Fact]
         public void NoAnswerEndsInHandshakeFailedAndRestoresTheLink()
         {
             bms.Bms.Stop();

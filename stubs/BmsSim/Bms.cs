@@ -20,6 +20,18 @@ namespace BmsSim
         /// File the bootloader writes the received image to.
         /// </summary>
         public string ImagePath;
+        /// <summary>
+        /// Set by a test: the bootloader's replies go out in two pieces, 150 ms apart.
+        /// </summary>
+        public bool SplitReplies;
+        /// <summary>
+        /// Set by a test: how many final frames are answered with a wrong checksum.
+        /// </summary>
+        public int BadFinalChecksums;
+        /// <summary>
+        /// Set by a test: the bootloader answers the handshake but no frame.
+        /// </summary>
+        public bool IgnoreFrames;
 
         private readonly SerialPort port;
         private Thread thread;
@@ -100,7 +112,10 @@ namespace BmsSim
                     byte[] reply = boot ? Bootloader(received.ToArray()) : Modbus(received.ToArray());
                     if (reply != null)
                     {
-                        port.Write(reply, 0, reply.Length);
+                        int first = boot && SplitReplies ? reply.Length / 2 : reply.Length;
+                        port.Write(reply, 0, first);
+                        Thread.Sleep(boot && SplitReplies ? 150 : 0);
+                        port.Write(reply, first, reply.Length - first);
                     }
                     // The bootloader keeps what it did not take as a frame for the rest to follow.
                     if (reply != null || !boot)
@@ -169,6 +184,10 @@ namespace BmsSim
                 Console.WriteLine("handshake " + text.Substring(0, 7) + (text[6] == '0' ? " (firmware only)" : " (firmware and parameter reset)"));
                 return Encoding.ASCII.GetBytes("DDEEFF");
             }
+            if (IgnoreFrames)
+            {
+                return null;
+            }
             int length = frame.Length;
             if (length == 2052 && frame[0] == 0x5A && frame[2050] == 0xAA)
             {
@@ -181,6 +200,12 @@ namespace BmsSim
                 byte xor = Store(frame, length - 5);
                 int total = (frame[1] - 1) * 2048 + length - 5;
                 Console.WriteLine("final frame " + frame[1] + ", " + (length - 5) + " bytes, image " + total + " bytes");
+                if (BadFinalChecksums > 0)
+                {
+                    BadFinalChecksums--;
+                    Console.WriteLine("final frame answered with a wrong checksum");
+                    return new byte[] { 0x5A, frame[1], (byte)~xor, 0xF5, 0x5F };
+                }
                 if (ImagePath != null)
                 {
                     byte[] received = new byte[total];
