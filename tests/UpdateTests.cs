@@ -70,6 +70,20 @@ namespace WindowsFormsApp1.Tests
             this.form = form;
         }
 
+        /// <summary>
+        /// Writes random firmware of the given length to NAME.bin and has the stand-in write the
+        /// image it receives to NAME-image.bin.
+        /// </summary>
+        private byte[] WriteFirmware(string name, int length, out string file)
+        {
+            byte[] firmware = new byte[length];
+            new Random(length).NextBytes(firmware);
+            file = Path.Combine(bms.Folder, name + ".bin");
+            File.WriteAllBytes(file, firmware);
+            bms.Bms.ImagePath = Path.Combine(bms.Folder, name + "-image.bin");
+            return firmware;
+        }
+
         private string Shown(string control)
         {
             return (string)form.Form.Invoke((Func<string>)(() => form.Field<Control>(control).Text));
@@ -78,11 +92,8 @@ namespace WindowsFormsApp1.Tests
         [Fact]
         public void FirmwareIsSentToTheBootloaderAndPollingResumes()
         {
-            byte[] firmware = new byte[5000];
-            new Random(7).NextBytes(firmware);
-            string file = Path.Combine(bms.Folder, "firmware.bin");
-            File.WriteAllBytes(file, firmware);
-            bms.Bms.ImagePath = Path.Combine(bms.Folder, "image.bin");
+            string file;
+            byte[] firmware = WriteFirmware("firmware", 5000, out file);
             StringWriter log = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(TextWriter.Synchronized(log));
@@ -110,11 +121,8 @@ namespace WindowsFormsApp1.Tests
         [Fact]
         public void RepliesInPiecesAndAFinalChecksumMismatchStillUpgrade()
         {
-            byte[] firmware = new byte[5000];
-            new Random(8).NextBytes(firmware);
-            string file = Path.Combine(bms.Folder, "pieces.bin");
-            File.WriteAllBytes(file, firmware);
-            bms.Bms.ImagePath = Path.Combine(bms.Folder, "pieces-image.bin");
+            string file;
+            byte[] firmware = WriteFirmware("pieces", 5000, out file);
             bms.Bms.SplitReplies = true;
             bms.Bms.BadFinalChecksums = 1;
             try
@@ -137,11 +145,8 @@ namespace WindowsFormsApp1.Tests
         [Fact]
         public void NoReplyToAFrameEndsInUpgradeFailedAndTheNextUpgradeWorks()
         {
-            byte[] firmware = new byte[3000];
-            new Random(9).NextBytes(firmware);
-            string file = Path.Combine(bms.Folder, "unanswered.bin");
-            File.WriteAllBytes(file, firmware);
-            bms.Bms.ImagePath = Path.Combine(bms.Folder, "unanswered-image.bin");
+            string file;
+            byte[] firmware = WriteFirmware("unanswered", 3000, out file);
             bms.Bms.IgnoreFrames = true;
             try
             {

@@ -114,8 +114,11 @@ namespace BmsSim
                     {
                         int first = boot && SplitReplies ? reply.Length / 2 : reply.Length;
                         port.Write(reply, 0, first);
-                        Thread.Sleep(boot && SplitReplies ? 150 : 0);
-                        port.Write(reply, first, reply.Length - first);
+                        if (first < reply.Length)
+                        {
+                            Thread.Sleep(150);
+                            port.Write(reply, first, reply.Length - first);
+                        }
                     }
                     // The bootloader keeps what it did not take as a frame for the rest to follow.
                     if (reply != null || !boot)
