@@ -41,11 +41,11 @@ namespace WindowsFormsApp1
         /// </summary>
         public static DataTable dt_Admin = new DataTable();    //管理员
         public static DataTable dt_modbusgroup = new DataTable();    //modbus变量
-        public static DataTable dt_Vserion = new DataTable();  //版本信息
+        public static DataTable dt_Version = new DataTable();  //版本信息
 
         public static DataTable dt_Config_para = new DataTable();  //参数设置
         public static DataTable dt_Protect_Para = new DataTable();  //保护参数
-        public static DataTable dt_Callbration_Para = new DataTable();  //校准参数
+        public static DataTable dt_Calibration_Para = new DataTable();  //校准参数
 
         public static DataTable dt_PackInfo = new DataTable();     //电池包信息
         public static DataTable dt_Vcell = new DataTable();     //单体电压信息
@@ -102,17 +102,17 @@ namespace WindowsFormsApp1
             dt_modbusgroup.Columns.Add("Length", typeof(String));
 
             //版本信息
-            dt_Vserion.Columns.Add("Sort", typeof(String));
-            dt_Vserion.Columns.Add("Enable", typeof(String));
-            dt_Vserion.Columns.Add("Name", typeof(String));
-            dt_Vserion.Columns.Add("Description", typeof(String));
-            dt_Vserion.Columns.Add("Type", typeof(String));
-            dt_Vserion.Columns.Add("VarAddress", typeof(String));
-            dt_Vserion.Columns.Add("VarType", typeof(String));
-            dt_Vserion.Columns.Add("Gain", typeof(String));
-            dt_Vserion.Columns.Add("Offset", typeof(String));
-            dt_Vserion.Columns.Add("Value", typeof(String));
-            dt_Vserion.Columns.Add("Value_View", typeof(String));
+            dt_Version.Columns.Add("Sort", typeof(String));
+            dt_Version.Columns.Add("Enable", typeof(String));
+            dt_Version.Columns.Add("Name", typeof(String));
+            dt_Version.Columns.Add("Description", typeof(String));
+            dt_Version.Columns.Add("Type", typeof(String));
+            dt_Version.Columns.Add("VarAddress", typeof(String));
+            dt_Version.Columns.Add("VarType", typeof(String));
+            dt_Version.Columns.Add("Gain", typeof(String));
+            dt_Version.Columns.Add("Offset", typeof(String));
+            dt_Version.Columns.Add("Value", typeof(String));
+            dt_Version.Columns.Add("Value_View", typeof(String));
 
             //参数设置
             dt_Config_para.Columns.Add("Sort", typeof(String));
@@ -143,17 +143,17 @@ namespace WindowsFormsApp1
             dt_Protect_Para.Columns.Add("Value_View", typeof(String));
 
             //校准参数
-            dt_Callbration_Para.Columns.Add("Sort", typeof(String));
-            dt_Callbration_Para.Columns.Add("Enable", typeof(String));
-            dt_Callbration_Para.Columns.Add("Name", typeof(String));
-            dt_Callbration_Para.Columns.Add("Description", typeof(String));
-            dt_Callbration_Para.Columns.Add("Type", typeof(String));
-            dt_Callbration_Para.Columns.Add("VarAddress", typeof(String));
-            dt_Callbration_Para.Columns.Add("VarType", typeof(String));
-            dt_Callbration_Para.Columns.Add("Gain", typeof(String));
-            dt_Callbration_Para.Columns.Add("Offset", typeof(String));
-            dt_Callbration_Para.Columns.Add("Value", typeof(String));
-            dt_Callbration_Para.Columns.Add("Value_View", typeof(String));
+            dt_Calibration_Para.Columns.Add("Sort", typeof(String));
+            dt_Calibration_Para.Columns.Add("Enable", typeof(String));
+            dt_Calibration_Para.Columns.Add("Name", typeof(String));
+            dt_Calibration_Para.Columns.Add("Description", typeof(String));
+            dt_Calibration_Para.Columns.Add("Type", typeof(String));
+            dt_Calibration_Para.Columns.Add("VarAddress", typeof(String));
+            dt_Calibration_Para.Columns.Add("VarType", typeof(String));
+            dt_Calibration_Para.Columns.Add("Gain", typeof(String));
+            dt_Calibration_Para.Columns.Add("Offset", typeof(String));
+            dt_Calibration_Para.Columns.Add("Value", typeof(String));
+            dt_Calibration_Para.Columns.Add("Value_View", typeof(String));
 
             //电池包信息
             dt_PackInfo.Columns.Add("Sort", typeof(String));
@@ -316,7 +316,7 @@ namespace WindowsFormsApp1
                 // n holding register Start+n.
                 variables.Attributes["Sort"].Value = ireg.ToString();
                 ireg++;
-                dt_Vserion.Rows.Add(new object[] { variables.Attributes["Sort"].Value, variables.Attributes["Enable"].Value, variables.Attributes["Name"].Value,
+                dt_Version.Rows.Add(new object[] { variables.Attributes["Sort"].Value, variables.Attributes["Enable"].Value, variables.Attributes["Name"].Value,
                                                            variables.Attributes["Description"].Value, variables.Attributes["Type"].Value, variables.Attributes["VarAddress"].Value, variables.Attributes["VarType"].Value,
                                                            variables.Attributes["Gain"].Value, variables.Attributes["Offset"].Value,0," "});
             }
@@ -352,13 +352,13 @@ namespace WindowsFormsApp1
 
             //参数校准--变量  reg_num[3]
             ireg = 0;
-            XmlNode calbrationparanode = protectparanode.NextSibling;
-            foreach (XmlNode variables in calbrationparanode.SelectNodes("Variable")) //遍历变量
+            XmlNode calibrationparanode = protectparanode.NextSibling;
+            foreach (XmlNode variables in calibrationparanode.SelectNodes("Variable")) //遍历变量
             {
                 variables.Attributes["VarAddress"].Value = (reg_num[3] + ireg).ToString();
                 variables.Attributes["Sort"].Value = ireg.ToString();
                 ireg++;
-                dt_Callbration_Para.Rows.Add(new object[] { variables.Attributes["Sort"].Value, variables.Attributes["Enable"].Value, variables.Attributes["Name"].Value,
+                dt_Calibration_Para.Rows.Add(new object[] { variables.Attributes["Sort"].Value, variables.Attributes["Enable"].Value, variables.Attributes["Name"].Value,
                                                            variables.Attributes["Description"].Value, variables.Attributes["Type"].Value, variables.Attributes["VarAddress"].Value, variables.Attributes["VarType"].Value,
                                                            variables.Attributes["Gain"].Value, variables.Attributes["Offset"].Value,0," "});
             }
@@ -366,7 +366,7 @@ namespace WindowsFormsApp1
             //电池包信息--变量  reg_num[4]
 
             ireg = 0;
-            XmlNode packinfonode = calbrationparanode.NextSibling;
+            XmlNode packinfonode = calibrationparanode.NextSibling;
             foreach (XmlNode variables in packinfonode.SelectNodes("Variable")) //遍历变量
             {
                 variables.Attributes["VarAddress"].Value = (reg_num[4] + ireg).ToString();
@@ -422,8 +422,8 @@ namespace WindowsFormsApp1
 
             //掉电检测信息--变量  reg_num[7]
             ireg = 0;
-            XmlNode poewrdownnode = tempnode.NextSibling;
-            foreach (XmlNode variables in poewrdownnode.SelectNodes("Variable")) //遍历变量
+            XmlNode powerdownnode = tempnode.NextSibling;
+            foreach (XmlNode variables in powerdownnode.SelectNodes("Variable")) //遍历变量
             {
                 variables.Attributes["VarAddress"].Value = (reg_num[7] + ireg).ToString();
                 variables.Attributes["Sort"].Value = ireg.ToString();
@@ -435,7 +435,7 @@ namespace WindowsFormsApp1
             //报警参数--变量  reg_num[8]
 
             ireg = 0;
-            XmlNode alarmparanode = poewrdownnode.NextSibling;
+            XmlNode alarmparanode = powerdownnode.NextSibling;
             foreach (XmlNode variables in alarmparanode.SelectNodes("Variable")) //遍历变量
             {
                 variables.Attributes["VarAddress"].Value = (reg_num[8] + ireg).ToString();

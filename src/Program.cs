@@ -15,7 +15,7 @@ namespace WindowsFormsApp1
         static void Main(string[] args)
         {
             GlobalVarAndFunc global = Start(args);
-            DataTable[] tables = { GlobalVarAndFunc.dt_Vserion, GlobalVarAndFunc.dt_Config_para, GlobalVarAndFunc.dt_Protect_Para, GlobalVarAndFunc.dt_Callbration_Para,
+            DataTable[] tables = { GlobalVarAndFunc.dt_Version, GlobalVarAndFunc.dt_Config_para, GlobalVarAndFunc.dt_Protect_Para, GlobalVarAndFunc.dt_Calibration_Para,
                                    GlobalVarAndFunc.dt_PackInfo, GlobalVarAndFunc.dt_Vcell, GlobalVarAndFunc.dt_Temp, GlobalVarAndFunc.dt_PowerDown,
                                    GlobalVarAndFunc.dt_AlarmPara, GlobalVarAndFunc.dt_AlarmInfo };
             // 轮询BMS：每轮按settings.xml中的顺序读取所有modbus组

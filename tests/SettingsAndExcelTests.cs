@@ -20,7 +20,7 @@ namespace WindowsFormsApp1.Tests
         [Fact]
         public void SettingsFillEveryTableFromEachGroupsOwnStartAndAreRewritten()
         {
-            DataTable[] tables = { GlobalVarAndFunc.dt_Vserion, GlobalVarAndFunc.dt_Config_para, GlobalVarAndFunc.dt_Protect_Para, GlobalVarAndFunc.dt_Callbration_Para,
+            DataTable[] tables = { GlobalVarAndFunc.dt_Version, GlobalVarAndFunc.dt_Config_para, GlobalVarAndFunc.dt_Protect_Para, GlobalVarAndFunc.dt_Calibration_Para,
                                    GlobalVarAndFunc.dt_PackInfo, GlobalVarAndFunc.dt_Vcell, GlobalVarAndFunc.dt_Temp, GlobalVarAndFunc.dt_PowerDown,
                                    GlobalVarAndFunc.dt_AlarmPara, GlobalVarAndFunc.dt_AlarmInfo };
             Assert.Equal("ZH", GlobalVarAndFunc.str_language);
