@@ -13,7 +13,7 @@ using HslCommunication.Serial;
 
 namespace WindowsFormsApp1
 {
-    public class UpdateForm : global::System.Windows.Forms.Form
+    public class UpdateForm : Form
     {
         private bool IAP_Handshake_flag;
         private bool IAP_FrameRecent_Finished_flag = true;
@@ -42,16 +42,16 @@ namespace WindowsFormsApp1
         private bool button2Enabled = true;
         private int progressBar1Value;
         private IContainer components;
-        private global::System.Windows.Forms.Button button1;
-        private global::System.Windows.Forms.Label label1;
-        private global::System.Windows.Forms.Button button2;
-        private global::System.Windows.Forms.ProgressBar progressBar1;
-        private global::System.Windows.Forms.TextBox textBox3;
-        private global::System.Windows.Forms.RadioButton radioButton1;
-        private global::System.Windows.Forms.RadioButton radioButton2;
-        private global::System.Windows.Forms.OpenFileDialog openFileDialog1;
-        private global::System.IO.Ports.SerialPort serialPort1;
-        private global::System.Windows.Forms.Label label2;
+        private Button button1;
+        private Label label1;
+        private Button button2;
+        private ProgressBar progressBar1;
+        private TextBox textBox3;
+        private RadioButton radioButton1;
+        private RadioButton radioButton2;
+        private OpenFileDialog openFileDialog1;
+        private SerialPort serialPort1;
+        private Label label2;
         public UpdateForm()
         {
             InitializeComponent();
@@ -62,7 +62,7 @@ namespace WindowsFormsApp1
         /// Reads the file, switches the device over, sends the handshake, then starts the frame
         /// loop on a background task.
         /// </summary>
-        private void button2_Click(object sender, global::System.EventArgs e)
+        private void button2_Click(object sender, EventArgs e)
         {
             progressBar1Value = 0;
             str_textbox = "";
@@ -83,28 +83,25 @@ namespace WindowsFormsApp1
                 binaryReader.Close();
                 fileStream.Close();
             }
-            catch (global::System.Exception ex)
+            catch (Exception ex)
             {
                 fileStream?.Close();
-                global::System.Windows.Forms.MessageBox.Show(ex.Message);
+                MessageBox.Show(ex.Message);
                 return;
             }
             // The shared Modbus link has to be closed before serialPort1 can open the same port
             // name.
             GlobalVarAndFunc.update_firmware = true;
-            global::System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
             GlobalVarAndFunc.modbus.Close();
             GlobalVarAndFunc.modbus.Dispose();
             serialPort1.Close();
             serialPort1.Dispose();
             serialPort1.PortName = GlobalVarAndFunc.portname;
             serialPort1.BaudRate = GlobalVarAndFunc.baudrate;
-            serialPort1.StopBits = global::System.IO.Ports.StopBits.One;
-            global::System.IO.Ports.SerialPort serialPort = serialPort1;
-            Parity parity = global::System.IO.Ports.Parity.None;
-            bool rtsEnable = false;
-            serialPort1.Parity = parity;
-            serialPort.RtsEnable = rtsEnable;
+            serialPort1.StopBits = StopBits.One;
+            serialPort1.Parity = Parity.None;
+            serialPort1.RtsEnable = false;
             serialPort1.Open();
             IAP_Handshake_Timeout = 5000;
             IAP_Handshake_flag = false;
@@ -123,17 +120,14 @@ namespace WindowsFormsApp1
             // This command goes out at the configured baud rate. After it, the port is reopened at
             // 115200 for the handshake and the transfer.
             serialPort1.Write(array, 0, 8);
-            global::System.Threading.Thread.Sleep(200);
+            Thread.Sleep(200);
             serialPort1.Close();
             serialPort1.Dispose();
             serialPort1.PortName = GlobalVarAndFunc.portname;
             serialPort1.BaudRate = 115200;
-            serialPort1.StopBits = global::System.IO.Ports.StopBits.One;
-            global::System.IO.Ports.SerialPort serialPort2 = serialPort1;
-            parity = global::System.IO.Ports.Parity.None;
-            rtsEnable = false;
-            serialPort1.Parity = parity;
-            serialPort2.RtsEnable = rtsEnable;
+            serialPort1.StopBits = StopBits.One;
+            serialPort1.Parity = Parity.None;
+            serialPort1.RtsEnable = false;
             serialPort1.Open();
             // radioButton1 sends "AABBCC0" and the other choice sends "AABBCC1". Both are sent as
             // the handshake text.
@@ -145,9 +139,9 @@ namespace WindowsFormsApp1
             {
                 hand_code = "AABBCC1";
             }
-            byte[] array2 = global::System.Text.Encoding.Default.GetBytes(hand_code);
+            byte[] array2 = Encoding.Default.GetBytes(hand_code);
             serialPort1.Write(array2, 0, hand_code.Length);
-            global::System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
             // The maximum is pagesize + 1 because the remainder frame counts as one more step.
             progressBar1.Maximum = pagesize + 1;
             progressBar1Value = 0;
@@ -247,7 +241,7 @@ namespace WindowsFormsApp1
             });
         }
 
-        private void button1_Click(object sender, global::System.EventArgs e)
+        private void button1_Click(object sender, EventArgs e)
         {
             openFileDialog1.FileName = "";
             openFileDialog1.Multiselect = false;
@@ -260,7 +254,7 @@ namespace WindowsFormsApp1
             }
         }
 
-        private void UpdateForm_Load(object sender, global::System.EventArgs e)
+        private void UpdateForm_Load(object sender, EventArgs e)
         {
             radioButton1.Checked = true;
             radioButton2.Checked = false;
@@ -309,8 +303,7 @@ namespace WindowsFormsApp1
                     if (num >= 0 && num + 6 <= text.Length)
                     {
                         // Six characters are taken starting at the first "D" in the received text.
-                        string iAP_Handshake_code = text.Substring(num, 6);
-                        IAP_Handshake_code = iAP_Handshake_code;
+                        IAP_Handshake_code = text.Substring(num, 6);
                     }
                     // The stored code persists across calls, so a match on any earlier read still
                     // counts.
@@ -350,15 +343,7 @@ namespace WindowsFormsApp1
                         checkXor[1] = array[2];
                         if (checkXor[1] == checkXor[0])
                         {
-                            str_textbox = string.Concat(new object[]
-                            {
-                            str_textbox,
-                            ">> Successfully Sent ",
-                            array[1].ToString(),
-                            " Frames, Total Of ",
-                            Open_File_array_length,
-                            " Bytes!"
-                            });
+                            str_textbox = str_textbox + ">> Successfully Sent " + array[1].ToString() + " Frames, Total Of " + Open_File_array_length + " Bytes!";
                             str_textbox += "\r\n";
                             progressBar1Value++;
                             str_textbox += ">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>\r\n";
