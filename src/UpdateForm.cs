@@ -16,11 +16,11 @@ namespace WindowsFormsApp1
     public class UpdateForm : Form
     {
         private bool IAP_Handshake_flag;
-        private bool IAP_FrameRecent_Finished_flag = true;
+        private bool IAP_FrameReceive_Finished_flag = true;
         private bool IAP_FrameSend_Finished_flag;
         private bool IAP_FrameAllSend_Finished_flag;
         private int Open_File_array_length;
-        private int pagesize;
+        private int pagecount;
         private byte current_page;
         /// <summary>
         /// The frame number is one byte, taken as current_page + 1, so frames count from 1.
@@ -79,7 +79,7 @@ namespace WindowsFormsApp1
                 binaryReader.Read(buf, 0, Open_File_array_length);
                 // Integer division, so the bytes left over are sent in the final frame. A file
                 // smaller than 2048 bytes goes out as that single final frame.
-                pagesize = Open_File_array_length / 2048;
+                pagecount = Open_File_array_length / 2048;
                 binaryReader.Close();
                 fileStream.Close();
             }
@@ -106,7 +106,7 @@ namespace WindowsFormsApp1
             IAP_Handshake_Timeout = 5000;
             IAP_Handshake_flag = false;
             button2Enabled = false;
-            byte[] array = new byte[]
+            byte[] bootloaderCommand = new byte[]
             {
                 1,
                 6,
@@ -119,7 +119,7 @@ namespace WindowsFormsApp1
             };
             // This command goes out at the configured baud rate. After it, the port is reopened at
             // 115200 for the handshake and the transfer.
-            serialPort1.Write(array, 0, 8);
+            serialPort1.Write(bootloaderCommand, 0, 8);
             Thread.Sleep(200);
             serialPort1.Close();
             serialPort1.Dispose();
@@ -139,11 +139,11 @@ namespace WindowsFormsApp1
             {
                 hand_code = "AABBCC1";
             }
-            byte[] array2 = Encoding.Default.GetBytes(hand_code);
-            serialPort1.Write(array2, 0, hand_code.Length);
+            byte[] handCodeBytes = Encoding.Default.GetBytes(hand_code);
+            serialPort1.Write(handCodeBytes, 0, hand_code.Length);
             Thread.Sleep(100);
-            // The maximum is pagesize + 1 because the remainder frame counts as one more step.
-            progressBar1.Maximum = pagesize + 1;
+            // The maximum is pagecount + 1 because the remainder frame counts as one more step.
+            progressBar1.Maximum = pagecount + 1;
             progressBar1Value = 0;
             label2.Text = "";
             timer1_count = 0;
@@ -179,18 +179,18 @@ namespace WindowsFormsApp1
                         // A transfer cut off here leaves no frame in flight for the next run.
                         IAP_Handshake_code = "";
                         current_page = 0;
-                        IAP_FrameRecent_Finished_flag = true;
+                        IAP_FrameReceive_Finished_flag = true;
                         break;
                     }
                     // Only one frame is in flight at a time. This flag goes false after each write
                     // and is set true again by the receive handler when the device answers.
-                    if (this.IAP_Handshake_flag && this.IAP_FrameRecent_Finished_flag)
+                    if (this.IAP_Handshake_flag && this.IAP_FrameReceive_Finished_flag)
                     {
                         str_label2 = "Upgrading";
                         // Full 2048-byte pages go first and the remainder goes last. Example: a
-                        // 5000-byte file gives pagesize 2, so frames 1 and 2 carry 2048 bytes each
+                        // 5000-byte file gives pagecount 2, so frames 1 and 2 carry 2048 bytes each
                         // and frame 3 carries the remaining 904.
-                        if (current_page < pagesize)
+                        if (current_page < pagecount)
                         {
                             this.IAP_Frame_Num[0] = (byte)(current_page + 1);
                             for (int i = 0; i < 2048; i++)
@@ -206,7 +206,7 @@ namespace WindowsFormsApp1
                             this.serialPort1.Write(this.IAP_Frame_End, 0, 1);
                             this.serialPort1.Write(this.checkXor, 0, 1);
                             this.IAP_FrameSend_Finished_flag = true;
-                            this.IAP_FrameRecent_Finished_flag = false;
+                            this.IAP_FrameReceive_Finished_flag = false;
                             this.timer1_count = 0;
                             // This is advanced after each frame, the final one too. On a checksum
                             // mismatch the receive handler steps it back, so the same page is sent
@@ -218,20 +218,20 @@ namespace WindowsFormsApp1
                             // The final frame ends with the two-byte IAP_Frame_End2 instead of
                             // IAP_Frame_End. The receive handler uses that trailer to tell the
                             // last reply apart from the others.
-                            int num2 = this.Open_File_array_length % 2048;
+                            int lastFrameLength = this.Open_File_array_length % 2048;
                             this.IAP_Frame_Num[0] = (byte)(current_page + 1);
-                            for (int j = 0; j < num2; j++)
+                            for (int j = 0; j < lastFrameLength; j++)
                             {
                                 this.IAP_buffer[j] = this.buf[j + current_page * 2048];
                             }
-                            this.checkXor[0] = this.Get_CheckXor(this.IAP_buffer, num2);
+                            this.checkXor[0] = this.Get_CheckXor(this.IAP_buffer, lastFrameLength);
                             this.serialPort1.Write(this.IAP_Frame_Start, 0, 1);
                             this.serialPort1.Write(this.IAP_Frame_Num, 0, 1);
-                            this.serialPort1.Write(this.IAP_buffer, 0, num2);
+                            this.serialPort1.Write(this.IAP_buffer, 0, lastFrameLength);
                             this.serialPort1.Write(this.IAP_Frame_End2, 0, 2);
                             this.serialPort1.Write(this.checkXor, 0, 1);
                             this.IAP_FrameSend_Finished_flag = true;
-                            this.IAP_FrameRecent_Finished_flag = false;
+                            this.IAP_FrameReceive_Finished_flag = false;
                             this.timer1_count = 0;
                             this.current_page += 1;
                         }
@@ -289,21 +289,21 @@ namespace WindowsFormsApp1
                 int bytesToRead = serialPort1.BytesToRead;
                 // A reply not yet whole stays in the port and is read with the rest on a later
                 // event: six bytes for the handshake, four for a frame, five for the final frame.
-                if (bytesToRead < (!IAP_Handshake_flag ? 6 : current_page > pagesize ? 5 : 4))
+                if (bytesToRead < (!IAP_Handshake_flag ? 6 : current_page > pagecount ? 5 : 4))
                 {
                     return;
                 }
-                byte[] array = new byte[bytesToRead];
-                serialPort1.Read(array, 0, bytesToRead);
+                byte[] received = new byte[bytesToRead];
+                serialPort1.Read(received, 0, bytesToRead);
                 string text;
                 if (!IAP_Handshake_flag)
                 {
-                    text = Encoding.ASCII.GetString(array);
-                    int num = text.IndexOf("D");
-                    if (num >= 0 && num + 6 <= text.Length)
+                    text = Encoding.ASCII.GetString(received);
+                    int codeStart = text.IndexOf("D");
+                    if (codeStart >= 0 && codeStart + 6 <= text.Length)
                     {
                         // Six characters are taken starting at the first "D" in the received text.
-                        IAP_Handshake_code = text.Substring(num, 6);
+                        IAP_Handshake_code = text.Substring(codeStart, 6);
                     }
                     // The stored code persists across calls, so a match on any earlier read still
                     // counts.
@@ -319,31 +319,31 @@ namespace WindowsFormsApp1
                 {
                     // A frame reply is laid out as start 90, frame number, echoed XOR, then end
                     // 170.
-                    if (array[0] == 90 && array[3] == 170)
+                    if (received[0] == 90 && received[3] == 170)
                     {
-                        checkXor[1] = array[2];
+                        checkXor[1] = received[2];
                         if (checkXor[1] == checkXor[0])
                         {
-                            str_textbox = str_textbox + ">> Successfully Sent " + array[1].ToString() + " Frames,Total Of " + (array[1] * 2048).ToString() + " Bytes!";
+                            str_textbox = str_textbox + ">> Successfully Sent " + received[1].ToString() + " Frames,Total Of " + (received[1] * 2048).ToString() + " Bytes!";
                             str_textbox += "\r\n";
-                            IAP_FrameRecent_Finished_flag = true;
+                            IAP_FrameReceive_Finished_flag = true;
                             IAP_FrameSend_Finished_flag = false;
                             progressBar1Value++;
                             return;
                         }
-                        IAP_FrameRecent_Finished_flag = true;
+                        IAP_FrameReceive_Finished_flag = true;
                         IAP_FrameSend_Finished_flag = false;
                         // The receive handler steps the page back so the sending loop repeats the
                         // same page when the echoed checksum differs.
                         current_page--;
                     }
                     // The final reply has the same layout as the others but ends with 245, 95.
-                    if (array[0] == 90 && array[3] == 245 && array[4] == 95)
+                    if (received[0] == 90 && received[3] == 245 && received[4] == 95)
                     {
-                        checkXor[1] = array[2];
+                        checkXor[1] = received[2];
                         if (checkXor[1] == checkXor[0])
                         {
-                            str_textbox = str_textbox + ">> Successfully Sent " + array[1].ToString() + " Frames, Total Of " + Open_File_array_length + " Bytes!";
+                            str_textbox = str_textbox + ">> Successfully Sent " + received[1].ToString() + " Frames, Total Of " + Open_File_array_length + " Bytes!";
                             str_textbox += "\r\n";
                             progressBar1Value++;
                             str_textbox += ">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>\r\n";
@@ -360,7 +360,7 @@ namespace WindowsFormsApp1
                             timer1_count = 0;
                             button2Enabled = true;
                             IAP_Handshake_flag = false;
-                            IAP_FrameRecent_Finished_flag = true;
+                            IAP_FrameReceive_Finished_flag = true;
                             IAP_FrameSend_Finished_flag = false;
                             // Setting this flag ends the sending loop in button2_Click.
                             IAP_FrameAllSend_Finished_flag = true;
@@ -381,7 +381,7 @@ namespace WindowsFormsApp1
                             GlobalVarAndFunc.update_firmware = false;
                             return;
                         }
-                        IAP_FrameRecent_Finished_flag = true;
+                        IAP_FrameReceive_Finished_flag = true;
                         IAP_FrameSend_Finished_flag = false;
                         current_page--;
                     }
