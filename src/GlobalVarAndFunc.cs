@@ -484,8 +484,8 @@ namespace WindowsFormsApp1
             {
                 try
                 {
-                    start = GlobalVarAndFunc.dt_modbusgroup.Rows[Sort][5].ToString();   //起始地址
-                    length = Convert.ToInt32(GlobalVarAndFunc.dt_modbusgroup.Rows[Sort][6]);        //长度
+                    start = GlobalVarAndFunc.dt_modbusgroup.Rows[Sort]["Start"].ToString();   //起始地址
+                    length = Convert.ToInt32(GlobalVarAndFunc.dt_modbusgroup.Rows[Sort]["Length"]);        //长度
 
                     // The group is read in blocks of at most 100 registers. For example, Length
                     // 250 gives reads of 100 at Start, 100 at Start+100, and 50 at Start+200.

@@ -119,7 +119,7 @@ namespace WindowsFormsApp1
             };
             // This command goes out at the configured baud rate. After it, the port is reopened at
             // 115200 for the handshake and the transfer.
-            serialPort1.Write(bootloaderCommand, 0, 8);
+            serialPort1.Write(bootloaderCommand, 0, bootloaderCommand.Length);
             Thread.Sleep(200);
             serialPort1.Close();
             serialPort1.Dispose();
@@ -319,7 +319,7 @@ namespace WindowsFormsApp1
                 {
                     // A frame reply is laid out as start 90, frame number, echoed XOR, then end
                     // 170.
-                    if (received[0] == 90 && received[3] == 170)
+                    if (received[0] == IAP_Frame_Start[0] && received[3] == IAP_Frame_End[0])
                     {
                         checkXor[1] = received[2];
                         if (checkXor[1] == checkXor[0])
@@ -338,7 +338,7 @@ namespace WindowsFormsApp1
                         current_page--;
                     }
                     // The final reply has the same layout as the others but ends with 245, 95.
-                    if (received[0] == 90 && received[3] == 245 && received[4] == 95)
+                    if (received[0] == IAP_Frame_Start[0] && received[3] == IAP_Frame_End2[0] && received[4] == IAP_Frame_End2[1])
                     {
                         checkXor[1] = received[2];
                         if (checkXor[1] == checkXor[0])
@@ -352,8 +352,8 @@ namespace WindowsFormsApp1
                             str_label2 = "Upgrade Successful";
                             // Everything is reset so that another run can start from page 0
                             // without reopening the form.
-                            Array.Clear(checkXor, 0, 2);
-                            Array.Clear(buf, 0, 120000);
+                            Array.Clear(checkXor, 0, checkXor.Length);
+                            Array.Clear(buf, 0, buf.Length);
                             Open_File_array_length = 0;
                             IAP_Handshake_code = "";
                             current_page = 0;
