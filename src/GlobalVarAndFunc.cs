@@ -544,11 +544,10 @@ namespace WindowsFormsApp1
                         dt.Rows[n]["Value_View"] = ((Convert.ToInt32(dt.Rows[n]["Value"]) - Convert.ToInt32(dt.Rows[n]["Offset"]))/Convert.ToSingle(dt.Rows[n]["Gain"])).ToString();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // Every exception in the read or the scaling is absorbed here. Rows already
                     // processed keep their new values.
-                    String ee = ex.Source;
                 }
             }
         }
